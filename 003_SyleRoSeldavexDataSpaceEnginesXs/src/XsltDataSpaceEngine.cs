@@ -106,7 +106,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
 
             // The whole response body is read into a string and must parse as a single XML
             // element, or Load is never reached.
-            var xsltXmlContent = XElement.Parse(Tools.StreamToString(response.GetResponseStream()));
+            var xsltXmlContent = XElement.Parse(Core.Tools.StreamToString(response.GetResponseStream()));
 
             response.Close();
 

@@ -10,7 +10,6 @@ using VDS.RDF;
 using SyleRo.Seldavex.Core;
 using SyleRo.Seldavex.Core.Configuration;
 using SyleRo.Seldavex.Core.DataSpaceEngines.InformationStores;
-using SyleRo.Seldavex.Core.DataSpaceEngines.InformationStores.MetaData;
 using SyleRo.Seldavex.Core.Exceptions;
 
 namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
@@ -21,7 +20,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
         /// Default file location used by the overloads that take no storage: an App_Data folder
         /// under the base directory.
         /// </summary>
-        private static readonly string Path = string.Format(@"{0}\{1}\", Tools.BaseDir, @"App_Data");
+        private static readonly string Path = string.Format(@"{0}\{1}\", Core.Tools.BaseDir, @"App_Data");
         public static Uri RdfPredicateForXPathNamespacesDefinition = new Uri(Namespaces.SyleroSeldavexDsesXmldse +
                                                                              "namespaces");
 
@@ -119,7 +118,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                                                };
                 // Parsing the schema first makes a malformed schema throw before anything is
                 // stored; the parsed result itself is discarded.
-                XmlSchema.Read(XmlReader.Create(Tools.StringToStream(xml.Schema), schemaReaderSettings), null);
+                XmlSchema.Read(XmlReader.Create(Core.Tools.StringToStream(xml.Schema), schemaReaderSettings), null);
                 dataStorage.UpdateSchema(uri, xml.Schema);
             }
             else
@@ -240,16 +239,16 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 try
                 {
                     string prefix =
-                        triplesWithRedNamespaceTypePredicate.
+                        ((ILiteralNode)triplesWithRedNamespaceTypePredicate.
                             FirstOrDefault(x => x.Predicate.ToString().
                                                     Equals(
-                                                        PredicateForXPathNamespacesPrefixDefinition.ToString())).Object.
-                            ToString();
+                                                        PredicateForXPathNamespacesPrefixDefinition.ToString())).Object).
+                            Value;
                     string uri =
-                        triplesWithRedNamespaceTypePredicate.
+                        ((ILiteralNode)triplesWithRedNamespaceTypePredicate.
                             FirstOrDefault(
                                 x => x.Predicate.ToString().Equals(PredicateForXPathNamespacesUriDefinition.ToString())).
-                            Object.ToString();
+                            Object).Value;
                     namespaceManager.AddNamespace(prefix,uri);
                 }
                 catch (NullReferenceException)
@@ -269,7 +268,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                                                      graph.CreateUriNode(new Uri(Namespaces.SyleroSeldavexDsesXmldse + "primarykey")));
             // Only the first primarykey triple is used; null means the storage has no XPath to
             // locate item ids.
-            return triples.Count() == 0 ? null : triples.First().Object.ToString();
+            return triples.Count() == 0 ? null : ((ILiteralNode)triples.First().Object).Value;
         }
 
         private bool IsSchemaValidationScopeList()
@@ -426,9 +425,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             if (scopeCount > 1)
                 throw new ArgumentException("Schema scope definition is ambigious for '" + Uri + "'");
 
-            // Literal nodes may print with surrounding quotes, which are stripped so the value
-            // compares equal to the scope constants.
-            return scopesByDefinition.First().ToString().Replace("\"", "");
+            // The literal's text compares equal to the scope constants.
+            return ((ILiteralNode)scopesByDefinition.First()).Value;
         }
 
         #endregion

@@ -118,7 +118,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             // The whole collection is loaded, the item appended, and the file truncated and
             // rewritten, so every item must be held in memory at once.
             XElement xElement = Read(uri);
-            string newId = Tools.GenerateSeldavexId();
+            string newId = Core.Tools.GenerateSeldavexId();
 
             // When a key path is given, the generated id is stored in the item's own key node and
             // no dm:ID attribute is added.
@@ -171,14 +171,14 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 var nt = new NameTable();
                 var xnsManager = new XmlNamespaceManager(nt);
                 xnsManager.AddNamespace(prefix, Namespaces.SyleroSeldavex);
-                XPathExtensions.XPathSelectElements(xElement, nodeExpression, xnsManager)
+                System.Xml.XPath.Extensions.XPathSelectElements(xElement, nodeExpression, xnsManager)
                     .Remove();
             }
             else
             {
                 // With a key path, top-level items whose key node equals itemId are removed. The
                 // caller's resolver must cover every prefix used in the path.
-                XPathExtensions.XPathSelectElements(xElement, string.Concat("/*[", xpath, " = ", ToXPathLiteral(itemId), "]"),
+                System.Xml.XPath.Extensions.XPathSelectElements(xElement, string.Concat("/*[", xpath, " = ", ToXPathLiteral(itemId), "]"),
                         resolver)
                     .Remove();
             }
@@ -270,11 +270,11 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 var nt = new NameTable();
                 var xnsManager = new XmlNamespaceManager(nt);
                 xnsManager.AddNamespace(prefix, Namespaces.SyleroSeldavex);
-                node = XPathExtensions.XPathSelectElement(xElement, nodeExpression, xnsManager);
+                node = System.Xml.XPath.Extensions.XPathSelectElement(xElement, nodeExpression, xnsManager);
             }
             else
             {
-                node = XPathExtensions.XPathSelectElement(xElement, string.Concat("/*[", xpath, " = ", ToXPathLiteral(itemId), "]"),
+                node = System.Xml.XPath.Extensions.XPathSelectElement(xElement, string.Concat("/*[", xpath, " = ", ToXPathLiteral(itemId), "]"),
                     resolver);
             }
 
@@ -394,7 +394,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             // entities or documents. Parsing happens before the file is created, so text that
             // cannot be read as a schema throws and nothing is written.
             var readerSettings = new XmlReaderSettings {DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null};
-            var xmlSchema = XmlSchema.Read(XmlReader.Create(Tools.StringToStream(schema), readerSettings),
+            var xmlSchema = XmlSchema.Read(XmlReader.Create(Core.Tools.StringToStream(schema), readerSettings),
                 null);
             // Writes the parsed schema back out rather than the raw string, so the stored file
             // holds the serializer's indented form.

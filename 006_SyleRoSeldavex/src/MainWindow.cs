@@ -1057,7 +1057,7 @@ namespace SyleRo.Seldavex {
                         // does not send.
                         if (locationTextBox.Text != string.Empty) {
                                 _requestUriComboBox.Text = locationTextBox.Text;
-                                _methodComboBox.SelectedItem = HttpMethods.Get;
+                                _methodComboBox.SelectedItem = HttpMethods.GET;
                         }
                 }
 

@@ -46,12 +46,12 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE
         {
             // The factory itself sets 400 when no handler matches, so the status below only
             // repeats it.
-            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context);
+            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context, null);
             if (handler != null)
             {
                 try
                 {
-                    return handler.Create(uriParts, inputStream, context, seldavexMeta);
+                    return handler.Create(uriParts, inputStream, context, seldavexMeta, null);
                 }
                 catch (Exception ex)
                 {
@@ -69,12 +69,12 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE
 
         public override Stream Read(string[] uriParts, Stream inputStream, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
-            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context);
+            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context, null);
             if (handler != null)
             {
                 try
                 {
-                    return handler.Read(uriParts, inputStream, context, seldavexMeta);
+                    return handler.Read(uriParts, inputStream, context, seldavexMeta, null);
                 }
                 catch (FileNotFoundException)
                 {
@@ -98,12 +98,12 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE
 
         public override Stream Update(string[] uriParts, Stream inputStream, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
-            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context);
+            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context, null);
             if (handler != null)
             {
                 try
                 {
-                    return handler.Update(uriParts, inputStream, context, seldavexMeta);
+                    return handler.Update(uriParts, inputStream, context, seldavexMeta, null);
                 }
                 catch (FileNotFoundException)
                 {
@@ -126,13 +126,13 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE
 
         public override Stream Delete(string[] uriParts, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
-            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context);
+            IHandler handler = _binaryDseHandlerFactory.GetHandler(uriParts, context, null);
             if (handler != null)
             {
                 try
                 {
                     // FileNotFoundException from the store maps to 404, any other failure to 500.
-                    return handler.Delete(uriParts, context, seldavexMeta);
+                    return handler.Delete(uriParts, context, seldavexMeta, null);
                 }
                 catch (FileNotFoundException)
                 {

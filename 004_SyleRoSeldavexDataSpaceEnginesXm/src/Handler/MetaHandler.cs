@@ -113,7 +113,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 if (metaStatements.Count == 1)
                 {
                     // this is a statement
-                    foreach (var id in metaStatements.Values.Select(stmt => Store.CreateMeta(new Triple(stmt.Subject, stmt.Predicate, stmt.Object, null))))
+                    foreach (var id in metaStatements.Values.Select(stmt => Store.CreateMeta(new Triple(stmt.Subject, stmt.Predicate, stmt.Object))))
                     {
                         context.OutgoingResponse.Headers["Location"] = listUri + "/meta/" + id;
                     }
@@ -127,13 +127,13 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                     foreach (var stmt in metaStatements.Values)
                     {
                         var statement = stmt;
-                        Store.CreateMeta(new Triple(statement.Subject, statement.Predicate, statement.Object, null));
+                        Store.CreateMeta(new Triple(statement.Subject, statement.Predicate, statement.Object));
                     }
                     var urltemplates = UrlTemplatesToStatements(metaDataGraph.GetUrlTemplates());
                     foreach (var ut in urltemplates)
                     {
                         var urltemplate = ut;
-                        Store.CreateMeta(new Triple(urltemplate.Subject, urltemplate.Predicate, urltemplate.Object, null));
+                        Store.CreateMeta(new Triple(urltemplate.Subject, urltemplate.Predicate, urltemplate.Object));
                     }
                 }
                 // 201 is set even when nothing was parsed and nothing was stored.
@@ -206,9 +206,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 {
                     foreach (var stmt in metaStatements.Values)
                     {
-                        // The id is passed into the new Triple as well, so the statement keeps its
-                        // identifier after replacement.
-                        Store.UpdateMeta(statementId, new Triple(stmt.Subject, stmt.Predicate, stmt.Object, statementId));
+                        // The statement keeps its identifier after replacement.
+                        Store.UpdateMeta(statementId, new Triple(stmt.Subject, stmt.Predicate, stmt.Object));
                         // Only the first statement is used; Count is already known to be 1.
                         break;
                     }

@@ -315,7 +315,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                         foreach (var statement in statements.Values)
                         {
                             list.UpdateMeta(id,
-                                            new Triple(statement.Subject, statement.Predicate, statement.Object, id));
+                                            new Triple(statement.Subject, statement.Predicate, statement.Object));
                             break;
                         }
                         context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
@@ -395,8 +395,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         }
 
         /// <summary>
-        /// Rebuilds each triple in one new graph with the subscription URI as subject, copying
-        /// predicate and object into it. ToList runs this at once rather than lazily on each
+        /// Rebuilds each triple with the subscription URI as subject, keeping predicate and
+        /// object. ToList runs this at once rather than lazily on each
         /// enumeration.
         /// </summary>
         private static IEnumerable<Triple> SetSubjectUri(IEnumerable<Triple> statements, Uri uri)
@@ -404,7 +404,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             var graph = new Graph();
             return
                 statements.Select(
-                    stmt => new Triple(graph.CreateUriNode(uri), VDS.RDF.Tools.CopyNode(stmt.Predicate, graph), VDS.RDF.Tools.CopyNode(stmt.Object, graph))).
+                    stmt => new Triple(graph.CreateUriNode(uri), stmt.Predicate, stmt.Object)).
                     ToList();
         }
 

@@ -125,9 +125,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 foreach (Triple triple1 in triples)
                 {
                     if (triple1.Predicate.Equals(url))
-                        schemeUrl = triple1.Object.ToString().Replace("\"", "");
+                        schemeUrl = ((ILiteralNode)triple1.Object).Value;
                     else if (triple1.Predicate.Equals(xPath))
-                        schemeXPath = triple1.Object.ToString().Replace("\"", "");
+                        schemeXPath = ((ILiteralNode)triple1.Object).Value;
                 }
                 if (schemeUrl == null || schemeXPath == null)
                     continue;

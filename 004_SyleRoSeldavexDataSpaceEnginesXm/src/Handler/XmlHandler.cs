@@ -289,14 +289,14 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 _logging.Log.WarnFormat("{0}", e);
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 context.OutgoingResponse.StatusDescription = e.Message;
-                inputStream = Tools.StringToStream(e.Message);
+                inputStream = Core.Tools.StringToStream(e.Message);
             }
             return inputStream;
         }
 
         private Uri CreateXmlListItem(Uri listUri, Stream inputStream, IXmlInformationStoreDataStorage dataStorage) {
             var store = XmlInformationStore.Read(dataStorage, listUri);
-            var entry = XElement.Parse(Tools.StreamToString(inputStream));
+            var entry = XElement.Parse(Core.Tools.StreamToString(inputStream));
             var id = store.Create(entry);
             // The entry URI is the list URI, a slash and the id from the store. For example, list
             // ".../books" with id "7" gives ".../books/7".

@@ -61,7 +61,7 @@ namespace SyleRo.Seldavex.Core.Web
 
         private string[] CreateUriSegments()
         {
-            Collection<string> uriParts = _context.UriTemplateMatch.RelativePathSegments;
+            Collection<string> uriParts = _context.UriTemplateMatch.WildcardPathSegments;
             return uriParts.ToArray();
         }
     }

@@ -6,7 +6,6 @@ using VDS.RDF;
 using SyleRo.Seldavex.Core.DataSpaceEngines.InformationStores.DataStorages.MetaStorages;
 using SyleRo.Seldavex.Core.Logging;
 using SyleRo.Seldavex.Core.Meta.N3;
-using SyleRo.Seldavex.Core.Meta.Rules;
 
 namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.BinaryStorages
 {

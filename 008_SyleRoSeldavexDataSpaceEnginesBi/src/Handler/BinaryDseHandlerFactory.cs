@@ -22,7 +22,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
                 new BinaryMetaHandler(uriParts[0])
             };
             
-            foreach (IHandler handler in handlers.Where(handler => handler.IsResponsibleForRequest(uriParts, context)))
+            foreach (IHandler handler in handlers.Where(handler => handler.IsResponsibleForRequest(uriParts, context, null)))
             {
                 return handler;
             }

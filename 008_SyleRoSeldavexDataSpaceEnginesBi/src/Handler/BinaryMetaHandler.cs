@@ -109,7 +109,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
                 context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
                 context.OutgoingResponse.ContentType = "application/rdf+xml";
                 return new MemoryStream(Encoding.UTF8.GetBytes(
-                    Tools.ToRdf(_metaStore.ReadMetaForFile(fileName).Values)));
+                    Core.Tools.ToRdf(_metaStore.ReadMetaForFile(fileName).Values)));
             }
             var statements = _metaStore.ReadMetaForFile(fileName);
             string desiredStmt = uriParts[uriParts.Length - 1];
@@ -145,11 +145,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
                 Dictionary<int, Triple> statements = metaData.GetStatements();
                 if (statements.Count == 1)
                 {
-                    // The fourth argument carries the original statement id into the replacement
-                    // triple.
+                    // The replacement keeps the original statement id.
                     var stmts = statements.Values.Select(statement => new Triple(statement.Subject,
                                                                                  statement.Predicate,
-                                                                                 statement.Object, stmtId)); //set original stmtId
+                                                                                 statement.Object));
                     foreach (Triple stmt in stmts)
                     {
                         if (!_metaStore.UpdateMetaForFile(fileName, stmtId, stmt))

@@ -36,32 +36,15 @@ namespace SyleRo.Seldavex.Core.Meta.N3
         }
 
         /// <summary>
-        /// Uses stmt.Id when it parses as an int, otherwise the largest key plus one: keys {1, 4}
-        /// give 5. Throws ArgumentException when that id is already taken.
+        /// Stores the triple under the largest key plus one: keys {1, 4} give 5.
         /// </summary>
         public int Add(Triple stmt)
         {
-            int? id = GetStatementId(stmt);
-
-            if (!id.HasValue)
-            {
-                // Max plus one rather than Count plus one, so ids chosen through Add(stmt, id) are
-                // never collided with.
-                id = (_statements.Count == 0) ? 1 : _statements.Keys.Max() + 1;
-            }
-
-            // The chosen id is written back only when the triple had none, so a non-numeric id
-            // stays as it was.
-            if (stmt.Id == null)
-            {
-                stmt.Id = id.ToString();                
-            }
-
-            if (GetStatements().ContainsKey(id.Value))
-                throw new System.ArgumentException("Key " + id + " already exists");
-                                               
-            Add(stmt, id.Value);
-            return id.Value;                                                                                                                       
+            // Max plus one rather than Count plus one, so ids chosen through Add(stmt, id) are
+            // never collided with.
+            int id = (_statements.Count == 0) ? 1 : _statements.Keys.Max() + 1;
+            Add(stmt, id);
+            return id;
         }
 
         /// <summary>
@@ -75,28 +58,6 @@ namespace SyleRo.Seldavex.Core.Meta.N3
         public void Add(UrlTemplate ut)
         {
             _urlTemplates.Add(ut);
-        }
-
-        static int? GetStatementId(Triple stmt)
-        {
-            int? ret = null;
-
-            string sub = stmt.Id;
-
-            // Non-numeric ids count as absent. The parse failure is only printed to the console.
-            if (sub != null)
-            {
-                try
-                {
-                    ret = int.Parse(sub);
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex);
-                }
-            }
-
-            return ret;
         }
 
         public bool IsEmpty()
