@@ -25,16 +25,13 @@ namespace SyleRo.Seldavex.Core.Web
             if (_hostedUrl.EndsWith("/")) _hostedUrl = _hostedUrl.Remove(_hostedUrl.Length - 1);
 
             // UriTemplateMatch can be null when the request did not come through template
-            // dispatch, as with self hosting; a match is built so the segment split below has a
-            // source and does not throw.
+            // dispatch yet, as with self hosting under Mono, where it is set only after the
+            // service instance is made; the request URI is matched against the "*" template of
+            // the contract here, so the segment split below has its source.
             if (context.UriTemplateMatch == null)
             {
                 //this is a rather hacky fix for self hosted service
-                _context.UriTemplateMatch = new UriTemplateMatch
-                                                {
-                                                    BaseUri = new Uri(_hostedUrl),
-                                                    RequestUri = new Uri(_hostedUrl)
-                                                };
+                _context.UriTemplateMatch = new UriTemplate("*").Match(new Uri(_hostedUrl), OperationContext.Current.IncomingMessageHeaders.To);
             }
 
             // Segments are taken once here, so later UriTemplateMatch changes do not change
