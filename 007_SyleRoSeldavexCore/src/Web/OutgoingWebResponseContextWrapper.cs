@@ -14,7 +14,10 @@ namespace SyleRo.Seldavex.Core.Web
             _context = context;
         }
 
-        public HttpStatusCode StatusCode { get { return _context.StatusCode; } set { _context.StatusCode = value; } }
+        /// <summary>
+        /// A status that nothing has set yet (0 under Mono) reads as WCF's default, 200 OK.
+        /// </summary>
+        public HttpStatusCode StatusCode { get { return _context.StatusCode == 0 ? HttpStatusCode.OK : _context.StatusCode; } set { _context.StatusCode = value; } }
         public string StatusDescription { get { return _context.StatusDescription; } set { _context.StatusDescription = value; } }
         public bool SuppressEntityBody { get { return _context.SuppressEntityBody; } set { _context.SuppressEntityBody = value; } }
         public string ContentType { get { return _context.ContentType; } set { _context.ContentType = value; } }

@@ -18,7 +18,7 @@ namespace SyleRo.Seldavex.Core.Meta.N3
             var graph = new Graph();
             try
             {
-                new Notation3Parser().Load(graph, new StreamReader(input, Encoding.UTF8));
+                new Notation3Parser().Load(graph, new StreamReader(input, Encoding.UTF8, true, 4096, true));
             }
             catch (RdfParseException e)
             {
