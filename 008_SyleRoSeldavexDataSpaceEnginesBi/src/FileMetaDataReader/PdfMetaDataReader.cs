@@ -29,8 +29,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.FileMetaDataReader
                 reader.Close();
                 return info;
             }
-            catch (InvalidPdfException)
+            catch (IOException)
             {
+                // iTextSharp reports a body that is no PDF at all as a plain IOException, of which
+                // InvalidPdfException is one kind.
                 // A stream that is not a valid PDF yields an empty dictionary instead of an error.
                 return new Dictionary<string, string>();
             }

@@ -244,7 +244,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
                 // statements exist, the first one enumerated is used.
                 string contentType = resourceMetaContentTypes.Count() == 0
                                          ? "application/octet-stream"
-                                         : resourceMetaContentTypes.First().Object.ToString();
+                                         : ((ILiteralNode)resourceMetaContentTypes.First().Object).Value;
 
                 item.Content = new UrlSyndicationContent(BinaryDseTools.GetResourceUri(uriParts[0], fileName,
                     context), contentType);
@@ -519,7 +519,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
             foreach (var key in fileMeta.Keys)
             {
                 if (fileMeta[key].Predicate.ToString().Equals(Namespaces.SyleroSeldavex + "contentType"))
-                    return fileMeta[key].Object.ToString();
+                    return ((ILiteralNode)fileMeta[key].Object).Value;
             }
 
             return "application/octet-stream";

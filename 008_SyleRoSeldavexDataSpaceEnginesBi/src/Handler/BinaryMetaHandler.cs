@@ -72,7 +72,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
                                                          new Triple(stmt.Subject, stmt.Predicate, stmt.Object)));
                     foreach (string stmtId in stmtIds)
                     {
-                        context.OutgoingResponse.Headers["Location"] = BinaryDseTools.GetResourceUri("", fileName, context) + "/meta/" + stmtId;
+                        context.OutgoingResponse.Headers["Location"] = BinaryDseTools.GetResourceUri(uriParts[0], fileName, context) + "/meta/" + stmtId;
                     }
                 }
                 else // create single statement for each Triple
