@@ -138,8 +138,9 @@ namespace SyleRo.Seldavex.RESTClient
 			if (responseStream == null) return string.Empty;
 
 			// Response bodies are always decoded as UTF-8, whatever charset the response declares.
-			var responseReader = new StreamReader(responseStream, Encoding.UTF8);
-			return responseReader.ReadToEnd();
+			// Closing the stream hands the connection back, or later requests to the host wait.
+			using (var responseReader = new StreamReader(responseStream, Encoding.UTF8))
+				return responseReader.ReadToEnd();
 		}
 
 		#endregion Public Static Methods
