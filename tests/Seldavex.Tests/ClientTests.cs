@@ -54,7 +54,6 @@ namespace Seldavex.Tests
                 var uploaded = client.PrepareAndSendRequest("http://127.0.0.1:3829/", HttpMethods.PUT, new WebHeaderCollection(), new MemoryStream(Encoding.UTF8.GetBytes("file bytes")));
                 server.Join();
                 Assert.Equal("PUT   file bytes", uploaded.ResponseBody);
-
                 Assert.Equal(new[] { sent, uploaded }, client.History);
             }
             finally
