@@ -186,20 +186,24 @@ namespace Seldavex.Tests
         {
             var list = NewList();
             var listUrl = "<" + BaseUrl + "/" + list + ">";
-            var created = Send("POST", "/" + list + "/meta/subscriptions", listUrl + " <http://example.org/notify> \"mailto:a@example.org\" . " + listUrl + " <http://example.org/on> \"create\" .");
+            var subscriptions = "/" + list + "/meta/subscriptions";
+            var created = Send("POST", subscriptions, listUrl + " <http://example.org/notify> \"mailto:a@example.org\" . " + listUrl + " <http://example.org/on> \"create\" .");
             Assert.Equal(201, created.Status);
             var subscription = created.Location;
             Assert.StartsWith(BaseUrl + "/" + list + "/meta/subscriptions/", subscription);
             Assert.Contains("mailto:a@example.org", Send("GET", subscription).Body);
-            Assert.Equal(200, Send("GET", "/" + list + "/meta/subscriptions").Status);
+            Assert.Contains(subscription, Send("GET", subscriptions).Body);
 
             Assert.Equal(201, Send("POST", subscription, "<" + subscription + "> <http://example.org/on> \"delete\" .").Status);
             Assert.Contains(">delete<", Send("GET", subscription).Body);
             Assert.Equal(400, Send("PUT", subscription, listUrl + " <http://example.org/on> \"x\" .").Status);
-            Assert.Equal(405, Send("PUT", "/" + list + "/meta/subscriptions", "x").Status);
+            Assert.Equal(405, Send("PUT", subscriptions, "x").Status);
+            Assert.Equal(201, Send("PUT", subscription, "<" + subscription + "> <http://example.org/on> \"update\" .").Status);
+            Assert.Contains(subscription, Send("GET", subscriptions).Body);
 
             Assert.Equal(200, Send("DELETE", subscription).Status);
             Assert.Equal(404, Send("GET", subscription).Status);
+            Assert.DoesNotContain(subscription, Send("GET", subscriptions).Body);
         }
     }
 }

@@ -140,6 +140,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
 
             statements = SetSubjectUri(statements, uri);
             AddStatementsToStore(list, statements);
+            list.CreateMeta(CreateHasSubscriptionStatement(listUri, uri));
 
             return uri;
         }
@@ -272,12 +273,13 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 if (ValidateStatements(statements, subscriptionUri))
                 {
                     // Called for its store effect; it also sets status 200, which the Created
-                    // status below overrides.
+                    // status below overrides. It unlists the subscription, so it is listed again.
                     DeleteSubscription(listUri, uriParts, context, dataStorage);
                     foreach (var statement in statements)
                     {
                         list.CreateMeta(statement);
                     }
+                    list.CreateMeta(CreateHasSubscriptionStatement(listUri, subscriptionUri));
                     context.OutgoingResponse.StatusCode = HttpStatusCode.Created;
                     context.OutgoingResponse.Location = subscriptionUri.ToString();
                     return inputStream;
@@ -348,9 +350,11 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             {
                 var list = XmlInformationStore.Read(dataStorage, listUri);
                 var statements = list.ReadMeta();
-                // Matches on the subject string; deleting inside this loop relies on ReadMeta
-                // returning a collection separate from the store.
-                foreach (var kvp in statements.Where(kvp => kvp.Value.Subject.ToString().Equals(subscriptionUri.ToString())))
+                // Matches on the subject string, and the list's hassubscription statement;
+                // deleting inside this loop relies on ReadMeta returning a collection separate
+                // from the store.
+                var hasSubscription = CreateHasSubscriptionStatement(listUri, subscriptionUri);
+                foreach (var kvp in statements.Where(kvp => kvp.Value.Subject.ToString().Equals(subscriptionUri.ToString()) || kvp.Value.Equals(hasSubscription)))
                 {
                     list.DeleteMeta(kvp.Key);
                 }
@@ -422,6 +426,15 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         private static Uri GenerateSubscriptionUri(Uri listUri, string subscriptionId)
         {
             return new Uri(string.Format("{0}/{1}/{2}", listUri, SubscriptionUriPart, subscriptionId));
+        }
+
+        /// <summary>
+        /// The list meta statement that lists a subscription, read by ReadSubscriptionsFromListMeta.
+        /// </summary>
+        private static Triple CreateHasSubscriptionStatement(Uri listUri, Uri subscriptionUri)
+        {
+            var graph = new Graph();
+            return new Triple(graph.CreateUriNode(listUri), graph.CreateUriNode(new Uri(Namespaces.SyleroSeldavexMeta + "hassubscription")), graph.CreateUriNode(subscriptionUri));
         }
 
         /// <summary>
