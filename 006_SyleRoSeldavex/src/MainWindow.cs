@@ -342,7 +342,6 @@ namespace SyleRo.Seldavex {
                         // 
                         // statusPanel
                         // 
-                        this.statusPanel.AutoSize = true;
                         this.statusPanel.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
                         this.statusPanel.Controls.Add(this._responseStatusCodeTextBox);
                         this.statusPanel.Controls.Add(this._responseStatusDescriptionTextBox);
