@@ -100,7 +100,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 catch (System.Xml.XmlException e)
                 {
                     // Malformed XML in the body gives 400 with the parser message also sent as the
-                    // body. The store created just before stays in place.
+                    // body. The store created just before is removed, so a later configure runs anew.
+                    XmlInformationStore.Delete(this.DataStorage, uri);
                     context.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.BadRequest;
                     context.OutgoingResponse.StatusDescription = e.Message;
                     inputStream = Tools.StringToStream(e.Message);

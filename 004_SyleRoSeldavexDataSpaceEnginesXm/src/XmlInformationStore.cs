@@ -296,12 +296,13 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             var schema = DataStorage.ReadSchema(Uri);
             if (schema != null)
             {
+                bool updated;
                 if (IsSchemaValidationScopeList())
                 {
                     // Same rollback pattern as Create: keep the whole document, apply the update,
                     // validate the full list and restore the copy on failure.
                     XElement originValue = DataStorage.Read(Uri);
-                    DataStorage.Update(Uri, itemId, (XElement) item, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
+                    updated = DataStorage.Update(Uri, itemId, (XElement) item, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
                                        CreateNamespaceResolverIfXPathForPrimaryKeyLocationIsDefined());
                     XmlList xml = ReadAll();
                     try
@@ -318,13 +319,12 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 {
                     var xmlToValidate = new XmlList("http://dummy", (XElement) item, schema);
                     xmlToValidate.Validate();
-                    DataStorage.Update(Uri, itemId, (XElement) item, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
+                    updated = DataStorage.Update(Uri, itemId, (XElement) item, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
                                        CreateNamespaceResolverIfXPathForPrimaryKeyLocationIsDefined());
                 }
-                return true;
+                return updated;
             }
-            // Without a schema the storage result is returned; with a schema the method returns
-            // true whenever no exception was thrown.
+            // With or without a schema the storage result is returned.
             return DataStorage.Update(Uri, itemId, (XElement) item, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
                                       CreateNamespaceResolverIfXPathForPrimaryKeyLocationIsDefined());
         }
@@ -338,7 +338,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 // restore it. Under element scope a delete is not validated, since removing an
                 // item leaves no new item to check.
                 XElement originValue = DataStorage.Read(Uri);
-                DataStorage.Delete(Uri, itemId, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
+                var deleted = DataStorage.Delete(Uri, itemId, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
                                    CreateNamespaceResolverIfXPathForPrimaryKeyLocationIsDefined());
 
                 if (IsSchemaValidationScopeList())
@@ -355,7 +355,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                     }
                 }
 
-                return true;
+                return deleted;
             }
             return DataStorage.Delete(Uri, itemId, FindXPathForPrimaryKeyLocationOrNullIfNoExist(),
                                       CreateNamespaceResolverIfXPathForPrimaryKeyLocationIsDefined());

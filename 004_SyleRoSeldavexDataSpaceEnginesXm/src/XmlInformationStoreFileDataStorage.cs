@@ -80,10 +80,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
 
             // FileMode.Create truncates an existing file and creates a missing one, so this method
             // replaces the whole content whether or not the collection exists.
-            FileStream fileStream = GetFileStream(GetInformationStoreFilePath(uri), FileMode.Create, FileAccess.Write,
-                FileShare.None);
-            WriteXmlToStream(fileStream, xml);
-            fileStream.Close();
+            using (FileStream fileStream = GetFileStream(GetInformationStoreFilePath(uri), FileMode.Create, FileAccess.Write,
+                FileShare.None))
+                WriteXmlToStream(fileStream, xml);
 
             return true;
         }
@@ -139,11 +138,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             // Add XML
             xElement.Add(xml);
 
-            // Write XML to with new item
-            FileStream fileStream = GetFileStream(GetInformationStoreFilePath(uri), FileMode.Create, FileAccess.Write,
-                FileShare.None);
-            WriteXmlToStream(fileStream, xElement);
-            fileStream.Close();
+            // Write XML to with new item; the stream is closed even when the writer throws.
+            using (FileStream fileStream = GetFileStream(GetInformationStoreFilePath(uri), FileMode.Create, FileAccess.Write,
+                FileShare.None))
+                WriteXmlToStream(fileStream, xElement);
 
             return newId;
         }
@@ -163,10 +161,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             XElement xElement = Read(uri);
             // Without a key path, items are found by their dm:ID attribute. The prefix is looked
             // up on the root element, because the file may map the namespace to a prefix other
-            // than "dm".
+            // than "dm"; "dm" serves when the root does not declare it.
             if (xpath == null)
             {
-                var prefix = xElement.GetPrefixOfNamespace(Namespaces.SyleroSeldavex);
+                var prefix = xElement.GetPrefixOfNamespace(Namespaces.SyleroSeldavex) ?? "dm";
                 string nodeExpression = string.Concat("//*[@", prefix, ":ID=", ToXPathLiteral(itemId), "]");
                 var nt = new NameTable();
                 var xnsManager = new XmlNamespaceManager(nt);
@@ -243,10 +241,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             // Add the element to the XML doc and save it
             var xElement = Read(uri);
             xElement.Add(xml);
-            FileStream fileStream = GetFileStream(GetInformationStoreFilePath(uri), FileMode.Create, FileAccess.Write,
-                FileShare.None);
-            WriteXmlToStream(fileStream, xElement);
-            fileStream.Close();
+            using (FileStream fileStream = GetFileStream(GetInformationStoreFilePath(uri), FileMode.Create, FileAccess.Write,
+                FileShare.None))
+                WriteXmlToStream(fileStream, xElement);
 
             return true;
         }
@@ -265,7 +262,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
             XElement node;
             if (xpath == null)
             {
-                var prefix = xElement.GetPrefixOfNamespace(Namespaces.SyleroSeldavex);
+                // A root that does not declare the namespace still has its items' dm:ID found.
+                var prefix = xElement.GetPrefixOfNamespace(Namespaces.SyleroSeldavex) ?? "dm";
                 string nodeExpression = string.Concat("//*[@", prefix, ":ID=", ToXPathLiteral(itemId), "]");
                 var nt = new NameTable();
                 var xnsManager = new XmlNamespaceManager(nt);
@@ -417,7 +415,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
         public bool UpdateSchema(Uri uri, string schema)
         {
             // The old file must be removed first, because CreateSchema refuses to overwrite an
-            // existing file.
+            // existing file; the text is read as a schema before, so a text that CreateSchema
+            // refuses leaves the old file in place.
+            XmlSchema.Read(XmlReader.Create(Core.Tools.StringToStream(schema), new XmlReaderSettings {DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null}), null);
             DeleteSchema(uri);
             return CreateSchema(uri, schema);
         }
@@ -446,8 +446,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
 
         public void UpdateXslt(Uri uri, string xslt)
         {
-            // Same order as UpdateSchema, since CreateXslt returns false when the file exists. The
-            // result of the create is discarded.
+            // Same order as UpdateSchema, since CreateXslt returns false when the file exists, and
+            // the stylesheet is likewise read first. The result of the create is discarded.
+            new XmlDocument().Load(XmlReader.Create(new StringReader(xslt)));
             DeleteXslt(uri);
             CreateXslt(uri, xslt);
         }

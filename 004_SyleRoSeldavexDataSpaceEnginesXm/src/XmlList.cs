@@ -458,9 +458,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 return new XElement(Title);
 
             var nsUris = GetNamespaces();
-            string seldavexPrefix = "dm";
-            // The prefix the document actually binds to the seldavex namespace is used; dm is used only
-            // when it does not declare that namespace.
+            string seldavexPrefix = Namespaces.SyleroSeldavexPrefix;
+            // The prefix the document actually binds to the seldavex namespace is used; seldavex,
+            // which GetNameSpaceManager binds to it, is used when it does not declare that
+            // namespace.
             if (nsUris.ContainsValue(Namespaces.SyleroSeldavex))
             {
                 seldavexPrefix = Content.GetPrefixOfNamespace(XNamespace.Get(Namespaces.SyleroSeldavex));

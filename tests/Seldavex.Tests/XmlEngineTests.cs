@@ -97,6 +97,10 @@ namespace Seldavex.Tests
             Assert.Contains("xs:schema", Send("GET", "/" + list + "/meta/schema").Body);
             Assert.Equal(201, Send("POST", "/" + list, "<book><title>Ok</title></book>").Status);
             Assert.Equal(400, Send("POST", "/" + list, "<book><name>Bad</name></book>").Status);
+            Assert.Equal(404, Send("DELETE", "/" + list + "/nosuchitem").Status);
+            // A schema text that storing refuses, here for its DOCTYPE, leaves the old schema.
+            Send("PUT", "/" + list + "/meta/schema", "<!DOCTYPE xs:schema []>" + schema);
+            Assert.Contains("xs:schema", Send("GET", "/" + list + "/meta/schema").Body);
 
             // List scope validates the whole list, whose root the schema must then declare.
             var listScoped = NewList();
@@ -145,6 +149,12 @@ namespace Seldavex.Tests
             Assert.Contains("Urfaust", Send("GET", "/" + list).Body);
             // A value the XPath does not find leaves the path to the other handlers.
             Assert.Equal(404, Send("GET", "/" + list + "/isbn/43").Status);
+
+            // An unquoted placeholder takes the value as a number, never as part of the query.
+            var numbered = "@prefix dm: <" + Meta + "> . <" + BaseUrl + "/" + list + "> dm:urlTemplate [ dm:url \"" + list + "/nr/{n}\" ; dm:xPath \"/" + list + "/book[position()={n}]\" ] .";
+            Assert.Equal(201, Send("POST", "/" + list + "/meta", numbered).Status);
+            Assert.Contains("Urfaust", Send("GET", "/" + list + "/nr/1").Body);
+            Assert.Equal(404, Send("GET", "/" + list + "/nr/New%20York").Status);
         }
 
         [Fact]
@@ -172,6 +182,13 @@ namespace Seldavex.Tests
 
             Assert.Equal(200, Send("DELETE", "/" + books + "/" + book + "/" + authors + "/" + existing.Split('/').Last()).Status);
             Assert.DoesNotContain("Schiller", Send("GET", "/" + books + "/" + book + "/" + authors).Body);
+            Assert.DoesNotContain("Faust", Send("GET", "/" + authors + "/" + existing.Split('/').Last() + "/" + books).Body);
+            // A single link is removed from the target list's side as well.
+            var goethe = newAuthor.Location.Split('/').Last();
+            Assert.Equal(200, Send("DELETE", "/" + authors + "/" + goethe + "/" + books + "/" + book).Status);
+            Assert.DoesNotContain("Faust", Send("GET", "/" + authors + "/" + goethe + "/" + books).Body);
+            Assert.DoesNotContain("Goethe", Send("GET", "/" + books + "/" + book + "/" + authors).Body);
+            Send("POST", "/" + books + "/" + book + "/" + authors, "", headers: new Dictionary<string, string> { { "Content-Location", newAuthor.Location } });
             Assert.Equal(404, Send("DELETE", "/" + books + "/" + book + "/" + authors + "/nosuchauthor").Status);
             Assert.Equal(200, Send("DELETE", "/" + books + "/" + book + "/" + authors).Status);
             Assert.DoesNotContain("Goethe", Send("GET", "/" + books + "/" + book + "/" + authors).Body);
@@ -194,7 +211,19 @@ namespace Seldavex.Tests
             Assert.Contains("mailto:a@example.org", Send("GET", subscription).Body);
             Assert.Contains(subscription, Send("GET", subscriptions).Body);
 
-            Assert.Equal(201, Send("POST", subscription, "<" + subscription + "> <http://example.org/on> \"delete\" .").Status);
+            var statement = Send("POST", subscription, "<" + subscription + "> <http://example.org/on> \"delete\" .").Location;
+            Assert.Contains(">delete<", Send("GET", subscription).Body);
+            var single = new Graph();
+            single.LoadFromString(Send("GET", statement).Body, new VDS.RDF.Parsing.RdfXmlParser());
+            Assert.Equal("delete", ((ILiteralNode)single.Triples.Single().Object).Value);
+
+            // A statement is reached only under its own subscription, and keeps it as subject.
+            var other = Send("POST", subscriptions, listUrl + " <http://example.org/notify> \"mailto:b@example.org\" .").Location;
+            var foreign = other + "/" + statement.Split('/').Last();
+            Assert.Equal(404, Send("PUT", foreign, "<" + other + "> <http://example.org/on> \"x\" .").Status);
+            Assert.Equal(404, Send("DELETE", foreign).Status);
+            Assert.Equal(404, Send("DELETE", subscription + "/nosuchstatement").Status);
+            Assert.Equal(400, Send("PUT", statement, listUrl + " <http://example.org/on> \"x\" .").Status);
             Assert.Contains(">delete<", Send("GET", subscription).Body);
             Assert.Equal(400, Send("PUT", subscription, listUrl + " <http://example.org/on> \"x\" .").Status);
             Assert.Equal(405, Send("PUT", subscriptions, "x").Status);

@@ -121,20 +121,19 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 }
                 else
                 {
-                    // With zero or several statements, none of the new ids reach the response; URL
-                    // templates are stored only on this path, not when there is exactly one
-                    // statement.
+                    // With zero or several statements, none of the new ids reach the response.
                     foreach (var stmt in metaStatements.Values)
                     {
                         var statement = stmt;
                         Store.CreateMeta(new Triple(statement.Subject, statement.Predicate, statement.Object));
                     }
-                    var urltemplates = UrlTemplatesToStatements(metaDataGraph.GetUrlTemplates());
-                    foreach (var ut in urltemplates)
-                    {
-                        var urltemplate = ut;
-                        Store.CreateMeta(new Triple(urltemplate.Subject, urltemplate.Predicate, urltemplate.Object));
-                    }
+                }
+                // URL templates are stored whatever the number of statements.
+                var urltemplates = UrlTemplatesToStatements(metaDataGraph.GetUrlTemplates());
+                foreach (var ut in urltemplates)
+                {
+                    var urltemplate = ut;
+                    Store.CreateMeta(new Triple(urltemplate.Subject, urltemplate.Predicate, urltemplate.Object));
                 }
                 // 201 is set even when nothing was parsed and nothing was stored.
                 context.OutgoingResponse.StatusCode = HttpStatusCode.Created;
@@ -195,11 +194,23 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             var responseStream = inputStream;
 
             // Existence is checked before the body is parsed, so an unknown id gives 404 even for
-            // malformed input, and a parse error on a known id is not caught here.
+            // malformed input; a parse error on a known id gives 400 as in CreateXmlListMeta.
             if (Store.ExistsMeta(statementId))
             {
                 var metaDataParser = new MetaDataParser();
-                var metaDataGraph = metaDataParser.Parse(inputStream);
+                MetaData metaDataGraph;
+                try
+                {
+                    metaDataGraph = metaDataParser.Parse(inputStream);
+                }
+                catch (N3ParseException e)
+                {
+                    _logging.Log.WarnFormat("{0}", e);
+                    context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                    context.OutgoingResponse.SuppressEntityBody = true;
+                    context.OutgoingResponse.StatusDescription = "Wrong format";
+                    return responseStream;
+                }
                 var metaStatements = metaDataGraph.GetStatements();
 
                 if (metaStatements.Count == 1)

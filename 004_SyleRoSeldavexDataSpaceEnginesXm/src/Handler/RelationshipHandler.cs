@@ -363,10 +363,20 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             var parentListItemUri = new Uri(ResourceUrlBuilder.GetResourceUrl(uriParts[0], context) + "/" + uriParts[1]);
             var childListItemUri = new Uri(childInformationStoreUri + "/" + uriParts[3]);
 
-            // Only the link in the parent list's store is removed here, using the predicate as
-            // defined, without checking the request direction.
+            // The link in the parent list's store uses the predicate of the request direction,
+            // and its back-link in the child list's store the other one, as in
+            // DeleteXmlListItemRelationships.
+            var predicate = actualRelationship.Predicate;
+            var inversePredicate = actualRelationship.InversePredicate;
+            if (actualRelationship.IsInverseBetween(uriParts[0], uriParts[2], context.IncomingRequest.UriTemplateMatch.BaseUri))
+            {
+                predicate = actualRelationship.InversePredicate;
+                inversePredicate = actualRelationship.Predicate;
+            }
             var deleteParentConnection = DeleteConnectionToChildListItems(
-                parentListItemUri, actualRelationship.Predicate, new[] { childListItemUri }, store);
+                parentListItemUri, predicate, new[] { childListItemUri }, store);
+            if (deleteParentConnection && actualRelationship.InversePredicate != null)
+                deleteParentConnection = DeleteConnectionToChildListItems(childListItemUri, inversePredicate, new[] { parentListItemUri }, infoChildStore);
             if (!deleteParentConnection)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;

@@ -116,14 +116,20 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             if(uriParts.Length == 4)
                 return DeleteSubscription(listUri, uriParts, context, dataStorage);
             if (uriParts.Length == 5)
-                return DeleteSubscriptionMeta(listUri, uriParts[4], context, dataStorage);
+                return DeleteSubscriptionMeta(listUri, uriParts, context, dataStorage);
             return null;
         }
 
         private static Stream CreateSubscription(Uri listUri, Stream inputStream, IWebOperationContext context, IXmlInformationStoreDataStorage dataStorage)
         {
             var subscriptionUri = CreateSubscriptionData(listUri, inputStream, dataStorage);
-              
+            if (subscriptionUri == null)
+            {
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                context.OutgoingResponse.StatusDescription = "No statements for subscription";
+                return inputStream;
+            }
+
             context.OutgoingResponse.StatusCode = HttpStatusCode.Created;
             context.OutgoingResponse.Headers[HttpResponseHeader.Location] = subscriptionUri.ToString();
 
@@ -134,6 +140,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         {
             var list = XmlInformationStore.Read(dataStorage, listUri);
             var statements = GetStatementsFromStream(inputStream);
+            // Without statements there is no subscription to store.
+            if (!statements.Any())
+                return null;
             // A fresh GUID makes the id, e.g. {list}/meta/subscriptions/3f2b.... Incoming subjects
             // are ignored and replaced by this URI.
             var uri = new Uri(string.Format("{0}/{1}/{2}", listUri, SubscriptionUriPart, Guid.NewGuid()));
@@ -156,7 +165,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             {
                 var list = XmlInformationStore.Read(dataStorage, listUri);
                 var statements = GetStatementsFromStream(inputStream);
-                if (ValidateStatements(statements, subscriptionUri))
+                if (statements.Any() && ValidateStatements(statements, subscriptionUri))
                 {
                     var id = AddStatementsToStore(list, statements);
                     context.OutgoingResponse.StatusCode = HttpStatusCode.Created;
@@ -233,11 +242,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             {
                 var list = XmlInformationStore.Read(dataStorage, listUri);
                 var statements = list.ReadMeta();
-                // The statement id is looked up in the whole list meta, so the subscription check
-                // above does not tie the statement to that subscription.
-                if (statements.ContainsKey(uriParts[4]))
+                // Only a statement of this subscription is served, as RDF/XML like the others.
+                if (IsSubscriptionStatement(statements, uriParts[4], subscriptionUri))
                 {
-                    var result = Encoding.UTF8.GetBytes(statements[uriParts[4]].ToString());
+                    var result = Encoding.UTF8.GetBytes(SyleRo.Seldavex.Core.Tools.ToRdf(new[] { statements[uriParts[4]] }));
 
                     context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
                     context.OutgoingResponse.ContentType = "application/rdf+xml";
@@ -256,9 +264,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         }
 
         /// <summary>
-        /// Replaces a subscription: all old statements go before the new ones are written. If the
-        /// body is empty the validation passes and the subscription ends up with no statements, so
-        /// it stops existing.
+        /// Replaces a subscription: all old statements go before the new ones are written. A body
+        /// without statements is refused like one with a foreign subject.
         /// </summary>
         private static Stream UpdateCompleteSubscription(Uri listUri, IList<string> uriParts, Stream inputStream, IWebOperationContext context, IXmlInformationStoreDataStorage dataStorage)
         {
@@ -270,7 +277,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 var metaData = parser.Parse(inputStream);
 
                 var statements = metaData.GetStatements().Values;
-                if (ValidateStatements(statements, subscriptionUri))
+                if (statements.Any() && ValidateStatements(statements, subscriptionUri))
                 {
                     // Called for its store effect; it also sets status 200, which the Created
                     // status below overrides. It unlists the subscription, so it is listed again.
@@ -296,8 +303,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         }
 
         /// <summary>
-        /// The body must hold exactly one statement; it is stored under the existing id, keeping
-        /// that id stable.
+        /// The id must name a statement of this subscription, and the body exactly one statement
+        /// with the subscription as subject; it is stored under the existing id, keeping that id
+        /// stable.
         /// </summary>
         private static Stream UpdateSubscriptionMeta(Uri listUri, IList<string> uriParts, Stream inputStream, IWebOperationContext context, IXmlInformationStoreDataStorage dataStorage)
         {
@@ -306,11 +314,18 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             {
                 var id = uriParts[4];
                 var list = XmlInformationStore.Read(dataStorage, listUri);
-                if (list.ExistsMeta(id))
+                if (IsSubscriptionStatement(list.ReadMeta(), id, subscriptionUri))
                 {
                     var parser = new MetaDataParser();
                     var metaData = parser.Parse(inputStream);
                     var statements = metaData.GetStatements();
+
+                    if (!ValidateStatements(statements.Values, subscriptionUri))
+                    {
+                        context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                        context.OutgoingResponse.StatusDescription = "No valid subject for subscription";
+                        return inputStream;
+                    }
 
                     if (statements.Count == 1)
                     {
@@ -333,7 +348,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 }
             }
 
-            // Reached both when the subscription is missing and when the statement id is unknown.
+            // Reached both when the subscription is missing and when the statement id is not one
+            // of its statements.
             context.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
             context.OutgoingResponse.StatusDescription = "Subscription not found";
             return null;
@@ -364,15 +380,17 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         }
 
         /// <summary>
-        /// Only a successful delete sets a status; otherwise the response keeps whatever default
-        /// status it has.
+        /// Only a statement of the addressed subscription is deleted; any other id answers 404.
         /// </summary>
-        private static Stream DeleteSubscriptionMeta(Uri listUri, string id, IWebOperationContext context,
+        private static Stream DeleteSubscriptionMeta(Uri listUri, IList<string> uriParts, IWebOperationContext context,
                                                      IXmlInformationStoreDataStorage dataStorage)
         {
             var list = XmlInformationStore.Read(dataStorage, listUri);
-            if(list.DeleteMeta(id))
+            var id = uriParts[4];
+            if (IsSubscriptionStatement(list.ReadMeta(), id, GenerateSubscriptionUri(listUri, uriParts[3])) && list.DeleteMeta(id))
                 context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
+            else
+                context.OutgoingResponse.SetStatusAsNotFound();
             return null;
         }
 
@@ -421,6 +439,15 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             // escaping, do not match.
             var count = statements.Where(statement => statement.Subject.ToString().Equals(subscriptionUri.ToString())).Count();
             return count > 0;
+        }
+
+        /// <summary>
+        /// True when the id names a statement whose subject is the subscription.
+        /// </summary>
+        private static bool IsSubscriptionStatement(IDictionary<string, Triple> statements, string id, Uri subscriptionUri)
+        {
+            Triple statement;
+            return statements.TryGetValue(id, out statement) && statement.Subject.ToString().Equals(subscriptionUri.ToString());
         }
 
         private static Uri GenerateSubscriptionUri(Uri listUri, string subscriptionId)

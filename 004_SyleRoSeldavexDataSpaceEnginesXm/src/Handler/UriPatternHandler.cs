@@ -154,7 +154,6 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
 
         private static string ConvertUrlTemplateToXPath(UrlTemplate template, string query)
         {
-            query = HttpUtility.UrlDecode(query);
             var segments = template.Url.Split('/');
             if (query.StartsWith("/"))
                 query = query.Substring(1);
@@ -172,7 +171,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 if (segments[i].StartsWith("{") && segments[i].EndsWith("}"))
                 {
                     if (!values.ContainsKey(segments[i]))
-                        values.Add(segments[i], querySegments[i]);
+                        values.Add(segments[i], HttpUtility.UrlDecode(querySegments[i]));
                 }
                 else
                     throw new ArgumentException("Template doesn't match the query");
@@ -187,7 +186,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 string value;
                 if (!values.TryGetValue(m.Groups[2].Value, out value))
                     return m.Value;
-                return m.Groups[1].Length > 0 ? ToXPathLiteral(value) : value;
+                // An unquoted placeholder stands for a number, so the value goes in as one.
+                return m.Groups[1].Length > 0 ? ToXPathLiteral(value) : "number(" + ToXPathLiteral(value) + ")";
             });
         }
 
