@@ -270,13 +270,13 @@ namespace SyleRo.Seldavex
         }
 
         /// <summary>
-        /// At most ContentLength bytes are read. A missing or negative length gives zero and an
-        /// empty body, and reading stops early if the source ends first. For example, a length of
-        /// 10000 is read as 4096, 4096 and 1808.
+        /// At most ContentLength bytes are read. A missing or negative length, as with a chunked
+        /// body, reads to the end of the source, and reading stops early if the source ends
+        /// first. For example, a length of 10000 is read as 4096, 4096 and 1808.
         /// </summary>
         private Stream CopyIncomingStreamIntoMemoryStream(IWebOperationContext context, Stream incomingStream)
         {
-            long remaining = Math.Max(0L, Convert.ToInt64(context.IncomingRequest.ContentLength));
+            long remaining = context.IncomingRequest.ContentLength < 0 ? long.MaxValue : context.IncomingRequest.ContentLength;
             var memoryStream = new MemoryStream();
             byte[] buffer = new byte[4096];
             while (remaining > 0)
@@ -381,9 +381,8 @@ namespace SyleRo.Seldavex
             IWebOperationContext context = new WebOperationContextWrapper(WebOperationContext.Current);
             context.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
             context.OutgoingResponse.SuppressEntityBody = true;
-            // This assumes at least one segment. An empty URI gives an empty array, and indexing
-            // it throws.
-            context.OutgoingResponse.StatusDescription = "The requested resource \"" + _uriSegments[0] + "\" can not be found.";
+            // The first segment names the resource; an empty URI names the root, "/".
+            context.OutgoingResponse.StatusDescription = "The requested resource \"" + (_uriSegments.Count > 0 ? _uriSegments[0] : "/") + "\" can not be found.";
             _logging.Log.Warn(context.OutgoingResponse.StatusDescription);
             return null;
         }
