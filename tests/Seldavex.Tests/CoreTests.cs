@@ -7,6 +7,7 @@ using SyleRo.Seldavex.Core.DataSpaceEngines;
 using SyleRo.Seldavex.Core.DataSpaceEngines.InformationStores.DataStorages.MetaStorages;
 using SyleRo.Seldavex.Core.Exceptions;
 using SyleRo.Seldavex.Core.Meta.N3;
+using SyleRo.Seldavex.Core.Web;
 using VDS.RDF;
 using Xunit;
 using static Seldavex.Tests.ServiceHostFixture;
@@ -74,6 +75,16 @@ namespace Seldavex.Tests
             var engines = DataSpaceEnginesRegistry.RegisteredDataSpaceEngines;
             Assert.Equal(new[] { "BinaryDataSpaceEngine", "XmlDataSpaceEngine", "XsltDataSpaceEngine" }, engines.Keys.OrderBy(k => k));
             Assert.True(typeof(IDataSpaceEngine).IsAssignableFrom(engines["XmlDataSpaceEngine"]));
+        }
+    }
+
+    public class W3CDtfTests
+    {
+        [Fact]
+        public void ReadsTheSameInstantWhateverTheOffset()
+        {
+            Assert.Equal(new DateTime(2008, 2, 1, 12, 7, 9, 400, DateTimeKind.Utc), default(DateTime).FromW3CDtf("2008-02-01T14:07:09.4+02:00"));
+            Assert.Equal(new DateTime(2008, 2, 1, 19, 37, 9, 400, DateTimeKind.Utc), default(DateTime).FromW3CDtf("2008-02-01T14:07:09.4-05:30"));
         }
     }
 

@@ -41,7 +41,7 @@ namespace SyleRo.Seldavex.Core.Web
 
         /// <summary>
         /// Reads fixed character positions, so input must follow the ToW3CDtf layout. The trailing
-        /// offset is not read, and the result has Kind Utc.
+        /// offset is taken off, so the result is the same instant in UTC, with Kind Utc.
         /// </summary>
         public static DateTime FromW3CDtf(this DateTime dateTime, string w3CDtf)
         {
@@ -49,7 +49,8 @@ namespace SyleRo.Seldavex.Core.Web
                                     int.Parse(w3CDtf.Substring(8, 2)), int.Parse(w3CDtf.Substring(11, 2)),
                                     int.Parse(w3CDtf.Substring(14, 2)), int.Parse(w3CDtf.Substring(17, 2)),
                                     int.Parse(w3CDtf.Substring(20, 1))*100, DateTimeKind.Utc);
-            return date;
+            var offset = new TimeSpan(int.Parse(w3CDtf.Substring(22, 2)), int.Parse(w3CDtf.Substring(25, 2)), 0);
+            return w3CDtf[21] == '-' ? date + offset : date - offset;
         }
 
         public static Stream ToXmlStream(this XElement xElement)

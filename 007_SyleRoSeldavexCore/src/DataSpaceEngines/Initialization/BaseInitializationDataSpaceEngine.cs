@@ -94,12 +94,14 @@ namespace SyleRo.Seldavex.Core.DataSpaceEngines.Initialization
             foreach (var dse in dses)
             {
                 // An engine with its own XML node receives that node as its body instead of the
-                // request stream.
+                // request stream; an engine without one gets the request stream, not an earlier
+                // engine's node.
+                var engineStream = inputStream;
                 if (dse.DataSpaceEngineNode != null)
-                    inputStream = dse.DataSpaceEngineNode.ToXmlStream();                
+                    engineStream = dse.DataSpaceEngineNode.ToXmlStream();                
                 // The title split on '/' gives the uri parts. Each engine's response is appended,
                 // followed by a newline.
-                outputSeldavexDsesResponse += dse.DataSpaceEngine.ConfigureResource(request.Title.Split('/'), inputStream, context, seldavexMeta).StreamToString() + "\n";
+                outputSeldavexDsesResponse += dse.DataSpaceEngine.ConfigureResource(request.Title.Split('/'), engineStream, context, seldavexMeta).StreamToString() + "\n";
             }            
             
             return outputSeldavexDsesResponse.StringToStream();            
