@@ -94,6 +94,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
             // before any download is made.
             var xsltUri = objects.First().ToString();
 
+            // Removed before it is added, so the process-wide callback holds the check once
+            // however many reads run.
+            ServicePointManager.ServerCertificateValidationCallback -=
+                new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
             ServicePointManager.ServerCertificateValidationCallback +=
                 new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 
@@ -102,13 +106,11 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
             request.ContentLength = 0;
             request.ContentType = "text/xml";
 
-            var response = (HttpWebResponse)request.GetResponse();
-
             // The whole response body is read into a string and must parse as a single XML
-            // element, or Load is never reached.
-            var xsltXmlContent = XElement.Parse(Core.Tools.StreamToString(response.GetResponseStream()));
-
-            response.Close();
+            // element, or Load is never reached; the response is closed either way.
+            XElement xsltXmlContent;
+            using (var response = (HttpWebResponse)request.GetResponse())
+                xsltXmlContent = XElement.Parse(Core.Tools.StreamToString(response.GetResponseStream()));
 
 
 

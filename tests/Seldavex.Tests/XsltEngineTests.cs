@@ -26,10 +26,13 @@ namespace Seldavex.Tests
             listener.Start();
             var server = new Thread(() =>
             {
-                var context = listener.GetContext();
-                var bytes = Encoding.UTF8.GetBytes(Stylesheet);
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                for (var i = 0; i < 2; i++)
+                {
+                    var context = listener.GetContext();
+                    var bytes = Encoding.UTF8.GetBytes(Stylesheet);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
             });
             server.Start();
             try
@@ -43,6 +46,10 @@ namespace Seldavex.Tests
                 Assert.Equal(200, transformed.Status);
                 Assert.Equal("application/xml", transformed.ContentType);
                 Assert.Equal("<html><h1>Erlkoenig</h1><h1>Prometheus</h1></html>", transformed.Body.Replace("\n", "").Replace(" ", "").Replace("\r", ""));
+                // Each read sets the process-wide certificate check, without adding it again.
+                var checks = ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length;
+                Assert.Equal(200, Send("GET", "/" + poems).Status);
+                Assert.Equal(checks, ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length);
             }
             finally
             {
