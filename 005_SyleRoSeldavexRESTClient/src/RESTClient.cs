@@ -42,8 +42,9 @@ namespace SyleRo.Seldavex.RESTClient
 
 		public RestClient()
 		{
-			// The handler is added to a process-wide static event on every construction, so each
-			// new RestClient adds another handler there.
+			// The handler goes on a process-wide static event; it is removed before it is added, so
+			// however many RestClients are made it is there once.
+			ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 			ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 		}
 
@@ -58,21 +59,29 @@ namespace SyleRo.Seldavex.RESTClient
 		#region Private Methods
 
 		/// <summary>
-		/// Content-Length is dropped because it is set from the body bytes, and Content-Type is
-		/// matched case-insensitively and set through its property, since HttpWebRequest refuses
-		/// those headers in its Headers collection.
+		/// Content-Length is dropped because it is set from the body bytes, and Content-Type,
+		/// Accept and User-Agent are matched case-insensitively and set through their properties,
+		/// since HttpWebRequest refuses those headers in its Headers collection.
 		/// </summary>
 		private static void FilterSpecialHeadersIntoRequest(WebHeaderCollection headers, HttpWebRequest request)
 		{
 			var inertHeaders = new WebHeaderCollection();
 
 			foreach (var header in from header in headers.AllKeys
-			                       where !"Content-Length".Equals(header)
+			                       where !"Content-Length".ToLower().Equals(header.ToLower())
 			                       select header)
 			{
 				if ("Content-Type".ToLower().Equals(header.ToLower()))
 				{
 					request.ContentType = headers[header];
+				}
+				else if ("Accept".ToLower().Equals(header.ToLower()))
+				{
+					request.Accept = headers[header];
+				}
+				else if ("User-Agent".ToLower().Equals(header.ToLower()))
+				{
+					request.UserAgent = headers[header];
 				}
 				else
 				{
@@ -104,7 +113,7 @@ namespace SyleRo.Seldavex.RESTClient
 
 		/// <summary>
 		/// Without a response (DNS failure, timeout) the response headers stay empty and the
-		/// exception message is stored as the body.
+		/// exception message is stored as the body; an error response keeps its headers.
 		/// </summary>
 		private static void ExtractFromWebExceptionIntoCommunication(WebException exception, Communication communication)
 		{
@@ -112,6 +121,7 @@ namespace SyleRo.Seldavex.RESTClient
 
 			if (exception.Response != null)
 			{
+				communication.ResponseHeaders = ExtractListFromWebHeaderCollection(exception.Response.Headers);
 				communication.ResponseStatusCode = ((int) ( (HttpWebResponse) exception.Response ).StatusCode).ToString();
 				communication.ResponseStatusDescription = ( (HttpWebResponse) exception.Response ).StatusDescription;
 				communication.ResponseBody = ExtractResponse(exception.Response.GetResponseStream());
@@ -167,8 +177,8 @@ namespace SyleRo.Seldavex.RESTClient
 				request.Method = method.ToString();
 				FilterSpecialHeadersIntoRequest(headers, request);
 
-				// A body is written only for POST and PUT; for other methods it is ignored.
-				if (method == HttpMethods.POST || method == HttpMethods.PUT)
+				// A body is written only for POST, PUT and PATCH; for other methods it is ignored.
+				if (method == HttpMethods.POST || method == HttpMethods.PUT || method == HttpMethods.PATCH)
 				{
 					InsertBodyIntoRequest(body, request);
 				}

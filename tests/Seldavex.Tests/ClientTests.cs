@@ -15,16 +15,24 @@ namespace Seldavex.Tests
     public class RestClientTests
     {
         /// <summary>
-        /// Answers one request with 201, a Location and the request's method and body echoed back.
+        /// Answers one request with the status, a Location and the request's method and body echoed back.
         /// </summary>
-        private static Thread EchoOnce(HttpListener listener)
+        private static Thread EchoOnce(HttpListener listener, int status = 201)
         {
             var thread = new Thread(() =>
             {
-                var context = listener.GetContext();
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (HttpListenerException)
+                {
+                    return; // the test failed before its request and closed the listener
+                }
                 var body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 var bytes = Encoding.UTF8.GetBytes(context.Request.HttpMethod + " " + context.Request.Headers["X-Test"] + " " + context.Request.Headers["Authorization"] + " " + body);
-                context.Response.StatusCode = 201;
+                context.Response.StatusCode = status;
                 context.Response.Headers["Location"] = "http://127.0.0.1:3829/created";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -42,7 +50,7 @@ namespace Seldavex.Tests
             try
             {
                 var client = new RestClient();
-                var headers = new WebHeaderCollection { { "X-Test", "yes" }, { "Content-Type", "text/xml" } };
+                var headers = new WebHeaderCollection { { "X-Test", "yes" }, { "Content-Type", "text/xml" }, { "Accept", "text/xml" }, { "User-Agent", "test" }, { "content-length", "9" } };
                 var server = EchoOnce(listener);
                 var sent = client.PrepareAndSendRequest("http://127.0.0.1:3829/", HttpMethods.POST, headers, "<a/>", new NetworkCredential("ann", "pw"));
                 server.Join();
@@ -55,6 +63,16 @@ namespace Seldavex.Tests
                 server.Join();
                 Assert.Equal("PUT   file bytes", uploaded.ResponseBody);
                 Assert.Equal(new[] { sent, uploaded }, client.History);
+
+                server = EchoOnce(listener);
+                Assert.Equal("PATCH   <b/>", client.PrepareAndSendRequest("http://127.0.0.1:3829/", HttpMethods.PATCH, new WebHeaderCollection(), "<b/>").ResponseBody);
+                server.Join();
+                // An error answer keeps its headers.
+                server = EchoOnce(listener, 404);
+                var missing = client.PrepareAndSendRequest("http://127.0.0.1:3829/", HttpMethods.GET, new WebHeaderCollection(), (string)null);
+                server.Join();
+                Assert.Equal("404", missing.ResponseStatusCode);
+                Assert.Contains(missing.ResponseHeaders, h => h.Key == "Location");
             }
             finally
             {
