@@ -53,11 +53,11 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.BinaryStorages
             try
             {
                 // CreateNew makes the call fail if the file already exists, so Create never
-                // overwrites; that failure is reported as an IOException.
-                FileStream newBinaryFile = new FileStream(fullFileName, FileMode.CreateNew,
-                                                          FileAccess.Write);
-                content.CopyTo(newBinaryFile);
-                newBinaryFile.Close();
+                // overwrites; that failure is reported as an IOException. The file is closed even
+                // when the copy fails.
+                using (FileStream newBinaryFile = new FileStream(fullFileName, FileMode.CreateNew,
+                                                                 FileAccess.Write))
+                    content.CopyTo(newBinaryFile);
             }
             catch (Exception)
             {
@@ -75,12 +75,14 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.BinaryStorages
             {
                 try
                 {
-                    FileStream myFile = new FileStream(fullFileName, FileMode.Open, FileAccess.Read);
-                    // The whole file is buffered in memory, and the length is converted to Int32,
-                    // so files over about 2 GB cannot be read this way.
-                    var buffer = new byte[myFile.Length];
-                    myFile.Read(buffer, 0, Convert.ToInt32(myFile.Length));
-                    myFile.Close();
+                    byte[] buffer;
+                    using (FileStream myFile = new FileStream(fullFileName, FileMode.Open, FileAccess.Read))
+                    {
+                        // The whole file is buffered in memory, and the length is converted to
+                        // Int32, so files over about 2 GB cannot be read this way.
+                        buffer = new byte[myFile.Length];
+                        myFile.Read(buffer, 0, Convert.ToInt32(myFile.Length));
+                    }
 
                     var stream = new MemoryStream();
                     stream.Write(buffer, 0, buffer.Length);
@@ -108,10 +110,9 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.BinaryStorages
                 try
                 {
                     // Create mode truncates the existing file before copying, so a failed copy can
-                    // leave it partly written.
-                    FileStream newBinaryFile = new FileStream(fullFileName, FileMode.Create, FileAccess.Write);
-                    content.CopyTo(newBinaryFile);
-                    newBinaryFile.Close();
+                    // leave it partly written; the file is closed either way.
+                    using (FileStream newBinaryFile = new FileStream(fullFileName, FileMode.Create, FileAccess.Write))
+                        content.CopyTo(newBinaryFile);
                 }
                 catch (Exception)
                 {

@@ -38,7 +38,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.FileMetaDataReader
                                                                                   },
                                                                               {"Subject", Namespaces.DublinCoreDces + "subject"},
                                                                               {
-                                                                                  "Copyright", Namespaces.DublinCoreTerms + "licence"
+                                                                                  "Copyright", Namespaces.DublinCoreTerms + "license"
                                                                                   },
                                                                               {
                                                                                   "DateTaken", Namespaces.DublinCoreDces + "date"

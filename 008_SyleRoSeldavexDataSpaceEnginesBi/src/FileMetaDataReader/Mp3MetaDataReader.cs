@@ -95,10 +95,13 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.FileMetaDataReader
         /// </summary>
         private static string GetGenreNameById(int id)
         {
-            // Get the xml file containing the list of genres
-            var fs = new FileStream(@"..\..\..\BinaryDSE\FileMetaDataReader\GenreList.xml", FileMode.Open, FileAccess.Read);
-            var streamBytes = new byte[fs.Length];
-            fs.Read(streamBytes, 0, Convert.ToInt32(fs.Length));
+            // Get the xml file containing the list of genres; it is closed once read
+            byte[] streamBytes;
+            using (var fs = new FileStream(@"..\..\..\BinaryDSE\FileMetaDataReader\GenreList.xml", FileMode.Open, FileAccess.Read))
+            {
+                streamBytes = new byte[fs.Length];
+                fs.Read(streamBytes, 0, Convert.ToInt32(fs.Length));
+            }
             var tmpList = XElement.Load(new MemoryStream(streamBytes));
 
             var genreName = tmpList.Descendants("genre").Select(

@@ -137,11 +137,23 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
             string stmtId = uriParts.Last();
 
             // Existence is checked before parsing, so an unknown id gives 404 even if the body is
-            // malformed.
+            // malformed; a malformed body on a known id gives 400 as in Create.
             if (_metaStore.ExistsMetaForFile(fileName, stmtId))
             {
                 var parser = new MetaDataParser();
-                MetaData metaData = parser.Parse(inputStream);
+                MetaData metaData;
+                try
+                {
+                    metaData = parser.Parse(inputStream);
+                }
+                catch (N3ParseException n3ParseException)
+                {
+                    _logging.Log.WarnFormat("{0}", n3ParseException);
+                    context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                    context.OutgoingResponse.SuppressEntityBody = true;
+                    context.OutgoingResponse.StatusDescription = "Wrong format";
+                    return inputStream;
+                }
                 Dictionary<int, Triple> statements = metaData.GetStatements();
                 if (statements.Count == 1)
                 {
