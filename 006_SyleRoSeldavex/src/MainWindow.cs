@@ -717,8 +717,11 @@ namespace SyleRo.Seldavex {
 
                 public void InitializeScenarioButtonPanel() {
                         // The panel is cleared first so that reloading scenarios does not
-                        // duplicate buttons.
+                        // duplicate buttons; the old buttons are disposed, not just removed.
+                        var oldButtons = new Control[_buttonPanel.Controls.Count];
+                        _buttonPanel.Controls.CopyTo(oldButtons, 0);
                         _buttonPanel.Controls.Clear();
+                        foreach (var oldButton in oldButtons) oldButton.Dispose();
                         int height = 0;
                         // Buttons are stacked 32 px apart. For example, three scenarios land at y
                         // = 0, 32 and 64 inside the fixed-height panel.
@@ -801,9 +804,11 @@ namespace SyleRo.Seldavex {
                                                                               requestHeaders,
                                                                               _uploadFileAndName.Item2, networkCredential);
                         // The upload stream is used for one send only. It is closed and cleared
-                        // here, so the next send falls back to the body text.
+                        // here, and the body box made editable, so the next send falls back to the
+                        // body text.
                         _uploadFileAndName.Item2.Close();
                         _uploadFileAndName = null;
+                        _requestBodyBox.ReadOnly = false;
                         return communication;
                 }
 
@@ -980,6 +985,8 @@ namespace SyleRo.Seldavex {
                 private void UploadFileButtonClick(object sender, EventArgs e) {
                         var uploadFileDialog = new OpenFileDialog();
                         if (uploadFileDialog.ShowDialog() != DialogResult.OK) return;
+                        // A file still pending is closed before the new one replaces it.
+                        if (_uploadFileAndName != null) _uploadFileAndName.Item2.Close();
                         _uploadFileAndName = new Tuple<string, Stream>(uploadFileDialog.FileName,uploadFileDialog.OpenFile());
                         // Uploading replaces all header rows with a single Content-Type guessed
                         // from the file extension.
@@ -999,8 +1006,8 @@ namespace SyleRo.Seldavex {
                                 string ext = System.IO.Path.GetExtension(filename);
                                 if (ext != null) {
                                         string value = ext.ToLower();
-                                        RegistryKey regkey = Registry.ClassesRoot.OpenSubKey(value);
-                                        if (regkey != null && regkey.GetValue("Content Type") != null) mime = regkey.GetValue("Content Type").ToString();
+                                        using (RegistryKey regkey = Registry.ClassesRoot.OpenSubKey(value))
+                                                if (regkey != null && regkey.GetValue("Content Type") != null) mime = regkey.GetValue("Content Type").ToString();
                                 }
                                 return mime;
                         }
@@ -1017,6 +1024,8 @@ namespace SyleRo.Seldavex {
                         // ReadOnly doubles as the "file loaded" flag. A double-click does nothing
                         // unless a file was loaded.
                         if (!_requestBodyBox.ReadOnly) return;
+                        // The pending file is closed before it is dropped.
+                        _uploadFileAndName.Item2.Close();
                         _uploadFileAndName = null;
                         _requestBodyBox.Text = string.Empty;
                         _requestBodyBox.ReadOnly = false;
