@@ -270,14 +270,13 @@ namespace SyleRo.Seldavex
         }
 
         /// <summary>
-        /// At most ContentLength bytes are read. Without a Content-Length header, as with a chunked
-        /// body, the source is read to its end; a negative length gives zero and an empty body.
-        /// Reading stops early if the source ends first. For example, a length of 10000 is read as
-        /// 4096, 4096 and 1808.
+        /// At most ContentLength bytes are read. A missing or negative length gives zero and an
+        /// empty body, and reading stops early if the source ends first. For example, a length of
+        /// 10000 is read as 4096, 4096 and 1808.
         /// </summary>
         private Stream CopyIncomingStreamIntoMemoryStream(IWebOperationContext context, Stream incomingStream)
         {
-            long remaining = context.IncomingRequest.Headers["Content-Length"] == null ? long.MaxValue : Math.Max(0L, Convert.ToInt64(context.IncomingRequest.ContentLength));
+            long remaining = Math.Max(0L, Convert.ToInt64(context.IncomingRequest.ContentLength));
             var memoryStream = new MemoryStream();
             byte[] buffer = new byte[4096];
             while (remaining > 0)

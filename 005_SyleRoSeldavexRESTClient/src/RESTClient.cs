@@ -42,9 +42,8 @@ namespace SyleRo.Seldavex.RESTClient
 
 		public RestClient()
 		{
-			// The handler goes on a process-wide static event; it is removed before it is added, so
-			// however many RestClients are made it is there once.
-			ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+			// The handler is added to a process-wide static event on every construction, so each
+			// new RestClient adds another handler there.
 			ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 		}
 

@@ -38,7 +38,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.FileMetaDataReader
                                                                                   },
                                                                               {"Subject", Namespaces.DublinCoreDces + "subject"},
                                                                               {
-                                                                                  "Copyright", Namespaces.DublinCoreTerms + "license"
+                                                                                  "Copyright", Namespaces.DublinCoreTerms + "licence"
                                                                                   },
                                                                               {
                                                                                   "DateTaken", Namespaces.DublinCoreDces + "date"
