@@ -292,9 +292,8 @@ namespace SyleRo.Seldavex
             }
             // The position is reset so the first engine reads from the start.
             memoryStream.Position = 0;
-            incomingStream = memoryStream;
             
-            return incomingStream;
+            return memoryStream;
         }
         #endregion
 

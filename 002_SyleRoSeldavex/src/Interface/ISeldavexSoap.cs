@@ -40,7 +40,7 @@ namespace SyleRo.Seldavex.Interface
         string SoapGetMeta(string sub, string pre, string obj);
 
         [OperationContract(Name = "DeleteMeta")]
-        string SoapDelteMeta(string sub, string pre, string obj);
+        string SoapDeleteMeta(string sub, string pre, string obj);
         #endregion
     }
 }
