@@ -1,1 +1,0 @@
-<%@ Application Codebehind="src/Global.asax.cs" Inherits="SyleRo.Seldavex.Global" Language="C#" %>
