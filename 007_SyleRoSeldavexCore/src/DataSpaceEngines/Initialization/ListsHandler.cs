@@ -66,9 +66,9 @@ namespace SyleRo.Seldavex.Core.DataSpaceEngines.Initialization
                     continue;
                 // Reduces an assembly-qualified name to the simple type name:
                 // "X.Y.XmlDataSpaceEngine, X" gives "XmlDataSpaceEngine".
-                var deseName = dse.Object.ToString().Split(',').First();
-                deseName = deseName.Split('.').Last();
-                dataspaceengines.Add(Namespaces.SyleroSeldavexDses + deseName);
+                var dseName = dse.Object.ToString().Split(',').First();
+                dseName = dseName.Split('.').Last();
+                dataspaceengines.Add(Namespaces.SyleroSeldavexDses + dseName);
 
             }
             // Flushes the last group.
