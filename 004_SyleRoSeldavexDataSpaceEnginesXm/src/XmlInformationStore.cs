@@ -223,8 +223,6 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 graph.GetTriplesWithSubjectPredicate(graph.CreateUriNode(Uri),
                                                      graph.CreateUriNode(RdfPredicateForXPathNamespacesDefinition));
 
-            IXmlNamespaceResolver resolver;
-
             // With no namespace metadata an empty manager is returned rather than null, so callers
             // can always pass a resolver.
             if (triplesWithRedNamespaceTypePredicate.Count() == 0) return namespaceManager;
@@ -255,8 +253,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE
                 {
                 }
             }
-            resolver = namespaceManager;
-            return resolver;
+            return namespaceManager;
         }
 
         private string FindXPathForPrimaryKeyLocationOrNullIfNoExist()

@@ -122,17 +122,15 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 else
                 {
                     // With zero or several statements, none of the new ids reach the response.
-                    foreach (var stmt in metaStatements.Values)
+                    foreach (var statement in metaStatements.Values)
                     {
-                        var statement = stmt;
                         Store.CreateMeta(new Triple(statement.Subject, statement.Predicate, statement.Object));
                     }
                 }
                 // URL templates are stored whatever the number of statements.
                 var urltemplates = UrlTemplatesToStatements(metaDataGraph.GetUrlTemplates());
-                foreach (var ut in urltemplates)
+                foreach (var urltemplate in urltemplates)
                 {
-                    var urltemplate = ut;
                     Store.CreateMeta(new Triple(urltemplate.Subject, urltemplate.Predicate, urltemplate.Object));
                 }
                 // 201 is set even when nothing was parsed and nothing was stored.
@@ -191,7 +189,6 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                 Store = XmlInformationStore.Read(dataStorage, listUri);
 
             var statementId = uriParts[2];
-            var responseStream = inputStream;
 
             // Existence is checked before the body is parsed, so an unknown id gives 404 even for
             // malformed input; a parse error on a known id gives 400 as in CreateXmlListMeta.
@@ -209,7 +206,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                     context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                     context.OutgoingResponse.SuppressEntityBody = true;
                     context.OutgoingResponse.StatusDescription = "Wrong format";
-                    return responseStream;
+                    return inputStream;
                 }
                 var metaStatements = metaDataGraph.GetStatements();
 
@@ -225,19 +222,19 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
                     context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
                     context.OutgoingResponse.SuppressEntityBody = true;
                     context.OutgoingResponse.StatusDescription = "Statement updated";
-                    return responseStream;
+                    return inputStream;
                 }
                 
                 // Zero statements also lands here, not only several.
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                 context.OutgoingResponse.SuppressEntityBody = true;
                 context.OutgoingResponse.StatusDescription = "Only one statement/request allowed";
-                return responseStream;
+                return inputStream;
             }
             
             context.OutgoingResponse.SetStatusAsNotFound();
             context.OutgoingResponse.SuppressEntityBody = true;
-            return responseStream;
+            return inputStream;
         }
     }
 }

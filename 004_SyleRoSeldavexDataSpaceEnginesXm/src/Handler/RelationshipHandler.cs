@@ -56,28 +56,28 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
 
             if (actualRelationship != null)
             {
-                Uri m_sourceUri = actualRelationship.Source;
-                Uri m_targetUri = actualRelationship.Target;
-                Uri m_predicate = actualRelationship.Predicate;
+                Uri sourceUri = actualRelationship.Source;
+                Uri targetUri = actualRelationship.Target;
+                Uri predicate = actualRelationship.Predicate;
 
                 // The relationship is stored in one direction only. When the request walks it
                 // backwards, source and target are swapped and the inverse predicate is used, so
                 // the lookup still runs from the requested item's list.
                 if (actualRelationship.IsInverseBetween(uriParts[0], uriParts[2], baseUri))
                 {
-                    Uri temp = m_sourceUri;
-                    m_sourceUri = m_targetUri;
-                    m_targetUri = temp;
-                    m_predicate = actualRelationship.InversePredicate;
+                    Uri temp = sourceUri;
+                    sourceUri = targetUri;
+                    targetUri = temp;
+                    predicate = actualRelationship.InversePredicate;
                 }
 
-                var infoStore = XmlInformationStore.Read(dataStorage, m_sourceUri);
+                var infoStore = XmlInformationStore.Read(dataStorage, sourceUri);
                 // Links are read from the source list's own metadata, keyed by the item URI built
                 // from the list URI and the id, e.g. ".../list2" and "5" give ".../list2/5".
-                var relatedListItems = FindRelatedChildListItems(new Uri(m_sourceUri + "/" + uriParts[1]), m_targetUri, m_predicate, infoStore.ReadMeta().Values);
+                var relatedListItems = FindRelatedChildListItems(new Uri(sourceUri + "/" + uriParts[1]), targetUri, predicate, infoStore.ReadMeta().Values);
 
                 
-                var childInfoStore = XmlInformationStore.Read(dataStorage, m_targetUri);
+                var childInfoStore = XmlInformationStore.Read(dataStorage, targetUri);
                 
                 // Only items of the target list whose ids were found are returned. An item with no
                 // links yields whatever FilterByIds gives for an empty id set.

@@ -207,7 +207,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
             var subscriptionUri = GenerateSubscriptionUri(listUri, uriParts[3]);
             if (SubscriptionExists(listUri, subscriptionUri, dataStorage))
             {
-                var statements = ReadSubscirptionData(listUri, subscriptionUri, dataStorage);
+                var statements = ReadSubscriptionData(listUri, subscriptionUri, dataStorage);
                 context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
                 context.OutgoingResponse.ContentType = "application/rdf+xml";
                 return new MemoryStream(Encoding.UTF8.GetBytes(SyleRo.Seldavex.Core.Tools.ToRdf(statements.Values)));
@@ -223,7 +223,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XmlDSE.Handler
         /// Keys of the result are the statement ids from the list meta, so a client can address
         /// each statement at .../meta/{statementId}.
         /// </summary>
-        public IDictionary<string, Triple> ReadSubscirptionData(Uri listUri, Uri subscriptionUri, IXmlInformationStoreDataStorage dataStorage)
+        public IDictionary<string, Triple> ReadSubscriptionData(Uri listUri, Uri subscriptionUri, IXmlInformationStoreDataStorage dataStorage)
         {
             var list = XmlInformationStore.Read(dataStorage, listUri);
             var statements = list.ReadMeta();
