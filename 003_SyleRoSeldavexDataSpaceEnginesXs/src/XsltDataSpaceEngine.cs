@@ -25,7 +25,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
         #region IDataSpaceEngine Members
 
 
-        public override Stream Update(string[] data, Stream xml, IWebOperationContext context, IMetaStorage seldavexMeta)
+        public override Stream Update(string[] uriParts, Stream inputStream, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
             // This uses the ambient WCF context rather than the context parameter, and does
             // nothing when there is no current operation.
@@ -38,15 +38,15 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
             return null;
         }
 
-        public override Stream Create(string[] uri, Stream content, IWebOperationContext context, IMetaStorage seldavexMeta)
+        public override Stream Create(string[] uriParts, Stream inputStream, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
             if (WebOperationContext.Current != null)
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Created;
             // The request content is returned unchanged as the response body.
-            return content;
+            return inputStream;
         }
 
-        public override Stream Read(string[] data, Stream content, IWebOperationContext context, IMetaStorage seldavexMeta)
+        public override Stream Read(string[] uriParts, Stream inputStream, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
 
             
@@ -58,8 +58,8 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
             StringBuilder sb = new StringBuilder();
             StringWriter sw = new StringWriter(sb);
 
-            var xslt = ReadXslt(data, context);
-            var payload = ReadXmlList(data, context);
+            var xslt = ReadXslt(uriParts, context);
+            var payload = ReadXmlList(uriParts, context);
 
             // No XSLT arguments are passed, so stylesheet parameters keep their defaults.
             xslt.Transform(payload.CreateReader(),null, sw);
@@ -69,20 +69,20 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
 
         }
 
-        static XDocument ReadXmlList(string[] data, IWebOperationContext context)
+        static XDocument ReadXmlList(string[] uriParts, IWebOperationContext context)
         {
-            string listUrl = GetXmlListUri(data, context);
+            string listUrl = GetXmlListUri(uriParts, context);
             var entryStore = XmlInformationStore.Read(new Uri(listUrl));
             var payload = new XDocument(entryStore.ReadAll().Content);
             return payload;
         }
 
-        static XslCompiledTransform ReadXslt(string[] data, IWebOperationContext context)
+        static XslCompiledTransform ReadXslt(string[] uriParts, IWebOperationContext context)
         {
-            string listUrl = GetXmlListUri(data, context);
+            string listUrl = GetXmlListUri(uriParts, context);
             var contextStore = XmlInformationStore.Read(new Uri(listUrl));
             var contextMeta = contextStore.ReadMeta();
-            string transformResource = data[0];
+            string transformResource = uriParts[0];
             Graph storeContext = new Graph();
             storeContext.Assert(contextMeta.Values);
             // The subject is the resource URL built from the first path segment, and the predicate
@@ -127,10 +127,10 @@ namespace SyleRo.Seldavex.DataSpaceEngines.XsltDSE
             return policyErrors == SslPolicyErrors.None;
         }
 
-        public override Stream Delete(string[] data, IWebOperationContext context, IMetaStorage seldavexMeta)
+        public override Stream Delete(string[] uriParts, IWebOperationContext context, IMetaStorage seldavexMeta)
         {
             // Unlike Read, all segments are joined with "/", so ["a","b"] names the store "a/b".
-            var storeUri = ResourceUrlBuilder.GetResourceUrl(String.Join("/", data), context);
+            var storeUri = ResourceUrlBuilder.GetResourceUrl(String.Join("/", uriParts), context);
             DeleteInformationStoreDefinitionFromServiceMetadata(storeUri, seldavexMeta);
             context.OutgoingResponse.StatusCode = HttpStatusCode.OK;
             context.OutgoingResponse.SuppressEntityBody = true;
