@@ -13,7 +13,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE
         /// <summary>
         /// Default binary file storage location
         /// </summary>
-        public static string BinaryFileInormationStorePath = String.Format(@"{0}\{1}\{2}\", Core.Tools.BaseDir,
+        public static string BinaryFileInformationStorePath = String.Format(@"{0}\{1}\{2}\", Core.Tools.BaseDir,
                                                                            "App_Data", "Files");
         /// <summary>
         /// Default binary file meta storage location

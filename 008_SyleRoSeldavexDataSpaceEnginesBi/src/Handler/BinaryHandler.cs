@@ -38,7 +38,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
         public BinaryHandler()
         {
             _metaStore = new BinaryMetaStore(BinaryDseTools.BinaryMetaInformationStorePath);
-            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInormationStorePath);
+            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInformationStorePath);
         }
 
 
@@ -49,7 +49,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
         public BinaryHandler(string subfolder)
         {
             _metaStore = new BinaryMetaStore(BinaryDseTools.BinaryMetaInformationStorePath + "/" + subfolder);
-            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInormationStorePath + "/" + subfolder);
+            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInformationStorePath + "/" + subfolder);
         }
 
 
@@ -61,7 +61,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
         public BinaryHandler(IBinaryMetaStore metaStore)
         {
             _metaStore = metaStore;
-            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInormationStorePath);
+            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInformationStorePath);
         }
 
 
@@ -74,7 +74,7 @@ namespace SyleRo.Seldavex.DataSpaceEngines.BinaryDSE.Handler
         public BinaryHandler(string subfolder, IBinaryMetaStore metaStore)
         {
             _metaStore = metaStore;
-            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInormationStorePath + "/" + subfolder);
+            _fileStore = new BinaryFileStore(BinaryDseTools.BinaryFileInformationStorePath + "/" + subfolder);
         }
         #endregion
 
