@@ -29,8 +29,8 @@ namespace SyleRo.Seldavex.RESTClient
 			// CommunicationName, or loading throws.
 			foreach (System.Collections.DictionaryEntry entry in resourceSet)
 			{
-				var scenarioServerity = (string)resourceManager.GetObject((string)entry.Key);
-				var scenario = ParseScenario(scenarioServerity);
+				var scenarioXml = (string)resourceManager.GetObject((string)entry.Key);
+				var scenario = ParseScenario(scenarioXml);
 				_scenarios.Add(scenario.CommunicationName, scenario);
 			}
 		}
