@@ -923,9 +923,9 @@ namespace SyleRo.Seldavex {
                 }
 
                 private void SaveHistoryButtonClick(object sender, EventArgs e) {
-                        var saveImageDialog = new SaveFileDialog();
-                        if (saveImageDialog.ShowDialog() != DialogResult.OK) return;
-                        var fileStream = saveImageDialog.OpenFile();
+                        var saveHistoryDialog = new SaveFileDialog();
+                        if (saveHistoryDialog.ShowDialog() != DialogResult.OK) return;
+                        var fileStream = saveHistoryDialog.OpenFile();
 
                         try {
                                 var serializer = new XmlSerializer(_restClient.History.GetType());
